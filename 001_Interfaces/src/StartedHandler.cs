@@ -1,0 +1,7 @@
+namespace Interfaces
+{
+    /// <summary>
+    /// Signals that work has begun; sender identifies the raising object.
+    /// </summary>
+    public delegate void StartedHandler(object sender);
+}

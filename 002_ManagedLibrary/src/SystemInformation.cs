@@ -71,8 +71,16 @@ namespace ManagedLibrary
             }
             else
             {
-                // The sender and event arguments are not used, so null is passed.
-                Worker_DoWork(null, null);
+                // The sender and event arguments are not used, so null is passed. The hold taken
+                // there is given back here, as the completion handler does for the worker.
+                try
+                {
+                    Worker_DoWork(null, null);
+                }
+                finally
+                {
+                    block.Release();
+                }
             }
         }
 

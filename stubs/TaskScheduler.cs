@@ -154,18 +154,14 @@ namespace Microsoft.Win32.TaskScheduler
         public TaskRunLevel RunLevel { get; set; }
     }
 
+    /// <summary>
+    /// Nothing is run here, so the command is not kept.
+    /// </summary>
     public class ExecAction
     {
         public ExecAction(String path, String arguments, String workingDirectory)
         {
-            Path = path;
-            Arguments = arguments;
-            WorkingDirectory = workingDirectory;
         }
-
-        public String Path { get; }
-        public String Arguments { get; }
-        public String WorkingDirectory { get; }
     }
 
     public abstract class Trigger

@@ -70,12 +70,14 @@ namespace Microsoft.Win32.TaskScheduler
     public class TaskFolder
     {
         /// <summary>
-        /// Stores the definition under the name; who the task would run as is not kept.
+        /// Stores the definition under the name. A logon type given here becomes the task's own;
+        /// without one the task keeps its definition's. The user is not kept.
         /// </summary>
-        public void RegisterTaskDefinition(String path, TaskDefinition definition, TaskCreation createType = TaskCreation.CreateOrUpdate, String userId = null, String password = null, TaskLogonType logonType = TaskLogonType.InteractiveToken, String sddl = null)
+        public void RegisterTaskDefinition(String path, TaskDefinition definition, TaskCreation createType = TaskCreation.CreateOrUpdate, String userId = null, String password = null, TaskLogonType? logonType = null, String sddl = null)
         {
             lock (TaskService.store)
             {
+                definition.Principal.LogonType = logonType ?? definition.Principal.LogonType;
                 TaskService.store[path] = definition;
             }
         }

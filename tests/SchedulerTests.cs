@@ -82,6 +82,18 @@ namespace Tests
             scheduler.schedule(item, "optimize.exe");
             Load(scheduler.updateSchedulerItems);
             Assert.Null(scheduler.createSchedulerItem(Time, Wednesday, true, false, false, "C", "ABC123"));
+
+            // A reload publishes the list once it is filled, so a check made meanwhile still finds
+            // the last trigger.
+            for (int minute = 1; minute <= 100; minute++)
+                scheduler.schedule(scheduler.createSchedulerItem(Time.AddMinutes(minute), Wednesday, true, false, false, "C", "ABC123"), "optimize.exe");
+            Load(scheduler.updateSchedulerItems);
+            for (int load = 0; load < 20; load++)
+            {
+                scheduler.updateSchedulerItems();
+                for (DateTime end = DateTime.Now.AddSeconds(10); !loaded.WaitOne(0) && DateTime.Now < end; )
+                    Assert.Null(scheduler.createSchedulerItem(Time.AddMinutes(100), Wednesday, true, false, false, "C", "ABC123"));
+            }
         }
 
         [Fact]
@@ -109,15 +121,18 @@ namespace Tests
             scheduler.schedule(daily, "optimize.exe");
             Schedule(device, Wednesday, false, true, false);
             Schedule(device, Wednesday, false, false, true);
+            Schedule(device, new DateTime(2027, 1, 12), false, false, true);
             Load(scheduler.updateSchedulerItems);
             scheduler.schedule(daily, "optimize.exe");
             Load(scheduler.updateSchedulerItems);
 
             List<SchedulerItem> items = ItemsOf(device);
-            Assert.Equal(new[] { TaskTriggerType.Daily, TaskTriggerType.Weekly, TaskTriggerType.MonthlyDOW }, items.Select(i => i.TriggerType).ToArray());
+            Assert.Equal(new[] { TaskTriggerType.Daily, TaskTriggerType.Weekly, TaskTriggerType.MonthlyDOW, TaskTriggerType.MonthlyDOW }, items.Select(i => i.TriggerType).ToArray());
             Assert.Equal(DaysOfTheWeek.Wednesday, items[1].Days);
             Assert.Equal(DaysOfTheWeek.Wednesday, items[2].Days);
             Assert.Equal(WhichWeek.SecondWeek, items[2].Weeks);
+            // The 12th of January 2027 is its second Tuesday, though in its third calendar week.
+            Assert.Equal(WhichWeek.SecondWeek, items[3].Weeks);
             Assert.All(items, i => Assert.Equal("Intel_S_SCHED_1", i.Name));
         }
 
@@ -132,6 +147,7 @@ namespace Tests
             scheduler.removeTask(ItemsOf(device)[1]);
             Load(scheduler.updateSchedulerItems);
             Assert.Equal(TaskTriggerType.Daily, ItemsOf(device).Single().TriggerType);
+            Assert.Equal(TaskLogonType.ServiceAccount, new TaskService().FindTask("Intel_R_REMOVE_1", false).Definition.Principal.LogonType);
 
             scheduler.removeTask(ItemsOf(device)[0]);
             Assert.Null(new TaskService().FindTask("Intel_R_REMOVE_1", false));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -11,6 +12,22 @@ namespace Tests
 {
     public class SystemInformationTests
     {
+        /// <summary>
+        /// Takes the collection hold, so that a worker's run waits until it is released.
+        /// </summary>
+        private class Hold : ISystemInformation
+        {
+            public override void execute()
+            {
+                block.WaitOne();
+            }
+
+            public void Release()
+            {
+                block.Release();
+            }
+        }
+
         private static void Wmi(String data)
         {
             String path = Path.GetTempFileName();
@@ -46,12 +63,18 @@ namespace Tests
             ManualResetEvent stopped = new ManualResetEvent(false);
             worked.Started += sender => events += "Started ";
             worked.Stopped += sender => { events += "Stopped"; stopped.Set(); };
+            Hold hold = new Hold();
+            hold.execute();
             worked.execute();
+            List<SystemInformationItem> items = worked.SystemInformationItems;
+            worked.execute();
+            hold.Release();
             Assert.True(stopped.WaitOne(10000), "collection did not stop");
             Assert.Equal("Started Stopped", events);
             Assert.True(worked.IsComplete);
             Assert.False(worked.IsRunning);
-            Assert.Equal(expected.Length, worked.SystemInformationItems.Count);
+            Assert.Same(items, worked.SystemInformationItems);
+            Assert.Equal(expected.Length, items.Count);
         }
 
         [Theory]

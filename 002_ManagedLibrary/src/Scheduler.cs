@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text.RegularExpressions;
 using Interfaces;
 using ManagedTDK;
@@ -55,15 +54,17 @@ namespace ManagedLibrary
             // The pattern is not anchored, so any task whose name contains "Intel_" is picked up,
             // not only those built by createSchedulerItem.
             Task[] tasks = service.FindAllTasks(new Regex("Intel_"), false);
-            // A task with three triggers yields three items, all sharing the task's name.
-            schedulerItems = new List<SchedulerItem>();
+            // A task with three triggers yields three items, all sharing the task's name. The list
+            // is filled before it replaces the last one, so callers never see it partly loaded.
+            List<SchedulerItem> items = new List<SchedulerItem>();
             foreach (Task task in tasks)
             {
                 foreach (Trigger trigger in task.Definition.Triggers)
                 {
-                    schedulerItems.Add(new SchedulerItem(task, trigger));
+                    items.Add(new SchedulerItem(task, trigger));
                 }
             }
+            schedulerItems = items;
         }
 
         /// <summary>
@@ -237,17 +238,14 @@ namespace ManagedLibrary
         }
 
         /// <summary>
-        /// Week of the month is counted in calendar weeks of the current culture, not by how often
-        /// the weekday has occurred. Example: with weeks starting Sunday and the 1st on a Thursday,
-        /// Tuesday the 6th is in calendar week 2 and maps to SecondWeek. Results outside 1 to 5 map
-        /// to AllWeeks, such as the 30th of a month that starts on a Saturday, which falls in week
-        /// 6.
+        /// Week of the month is counted by how often the weekday has occurred, as the monthly
+        /// trigger counts it: days 1 to 7 are the first week, 8 to 14 the second, and so on.
+        /// Example: Tuesday the 12th is the second Tuesday and maps to SecondWeek; the 29th to the
+        /// 31st map to LastWeek.
         /// </summary>
         private WhichWeek GetWeek(DateTime date)
         {
-            CultureInfo ci = CultureInfo.CurrentCulture;
-            int startOfMonthWeek = this.GetWeekOfYear(ci, new DateTime(date.Year, date.Month, 1));
-            int week = this.GetWeekOfYear(ci, date) - startOfMonthWeek + 1;
+            int week = (date.Day - 1) / 7 + 1;
             WhichWeek w = WhichWeek.AllWeeks;
             switch (week)
             {
@@ -271,11 +269,6 @@ namespace ManagedLibrary
                     break;
             }
             return w;
-        }
-
-        private int GetWeekOfYear(CultureInfo culture, DateTime date)
-        {
-            return culture.Calendar.GetWeekOfYear(date, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
         }
 
         /// <summary>
@@ -364,7 +357,8 @@ namespace ManagedLibrary
         /// <summary>
         /// When the task has a single trigger, the whole task is deleted without comparing that
         /// trigger to the item. Otherwise only the first trigger equal to the item is removed and
-        /// the task re-registered. If none matches, nothing changes.
+        /// the task re-registered to run as SYSTEM, as schedule registers it. If none matches,
+        /// nothing changes.
         /// </summary>
         public virtual void removeTask(SchedulerItem schedulerItem)
         {
@@ -397,7 +391,7 @@ namespace ManagedLibrary
                         }
                         else
                         {
-                            service.RootFolder.RegisterTaskDefinition(task.Name, task.Definition, TaskCreation.Update, null, null, TaskLogonType.InteractiveToken);
+                            service.RootFolder.RegisterTaskDefinition(task.Name, task.Definition, TaskCreation.Update, "SYSTEM", null, TaskLogonType.ServiceAccount);
                         }
                     }
                 }

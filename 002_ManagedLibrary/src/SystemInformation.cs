@@ -36,12 +36,12 @@ namespace ManagedLibrary
 
         /// <summary>
         /// Releases the hold taken at the start of the work. BackgroundWorker raises this handler
-        /// even when the work threw, so the release still happens.
+        /// even when the work threw, so the release still happens; the run is then not complete.
         /// </summary>
         void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             IsRunning = false;
-            IsComplete = true;
+            IsComplete = e.Error == null;
             block.Release();
             OnStopped();
         }
@@ -57,7 +57,9 @@ namespace ManagedLibrary
 
         public override void execute()
         {
-            SystemInformationItems = new List<SystemInformationItem>();
+            // A call made while the worker is collecting keeps its list, as that run is not replaced.
+            if (worker == null || !worker.IsBusy)
+                SystemInformationItems = new List<SystemInformationItem>();
 
             if (worker != null)
             {

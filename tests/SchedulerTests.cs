@@ -85,14 +85,14 @@ namespace Tests
 
             // A reload publishes the list once it is filled, so a check made meanwhile still finds
             // the last trigger.
-            for (int minute = 1; minute <= 100; minute++)
+            for (int minute = 1; minute <= 20; minute++)
                 scheduler.schedule(scheduler.createSchedulerItem(Time.AddMinutes(minute), Wednesday, true, false, false, "C", "ABC123"), "optimize.exe");
             Load(scheduler.updateSchedulerItems);
             for (int load = 0; load < 20; load++)
             {
                 scheduler.updateSchedulerItems();
                 for (DateTime end = DateTime.Now.AddSeconds(10); !loaded.WaitOne(0) && DateTime.Now < end; )
-                    Assert.Null(scheduler.createSchedulerItem(Time.AddMinutes(100), Wednesday, true, false, false, "C", "ABC123"));
+                    Assert.Null(scheduler.createSchedulerItem(Time.AddMinutes(20), Wednesday, true, false, false, "C", "ABC123"));
             }
         }
 

@@ -57,7 +57,7 @@ namespace ManagedLibrary
 
         public override void execute()
         {
-            // A call made while the worker is collecting keeps its list, as that run is not replaced.
+            // A call made while the worker is collecting starts no run, so that run keeps its list.
             if (worker == null || !worker.IsBusy)
                 SystemInformationItems = new List<SystemInformationItem>();
 

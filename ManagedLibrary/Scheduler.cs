@@ -406,9 +406,6 @@ namespace ManagedLibrary
         /// </summary>
         public void GetNextOptimizer()
         {
-            bool found = false;
-
-
             if (SelectedDevice != null)
             {
                 try
@@ -429,13 +426,11 @@ namespace ManagedLibrary
                         // next run is reported.
                         if (SelectedDevice.SerialNumber==item.SerialNumber && SelectedDevice.PartitionLetter==item.Letter)
                         {
-                            found = true;
                             NextScheduledItemEvent(item.NextRun);
                             return;
                         }
                     }
-                    if (!found)
-                        NextScheduledItemEvent("No Schedule");
+                    NextScheduledItemEvent("No Schedule");
                 }
                 catch (Exception)
                 {

@@ -291,8 +291,8 @@ namespace ManagedLibrary
                         {
                             foreach (Object o in p.Value as System.Array)
                             {
-                                String temp = o.ToString();
-                                if (temp == "8" || temp == "9" || temp == "10" || temp == "14")
+                                String chassisType = o.ToString();
+                                if (chassisType == "8" || chassisType == "9" || chassisType == "10" || chassisType == "14")
                                 {
                                     result = true;
                                     // This break leaves only the inner loop; remaining enclosures
